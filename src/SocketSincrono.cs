@@ -119,15 +119,15 @@ namespace SocketSincrono
 
             try
             {
-                // ELABORATI is only created together with the root folder. If the root exists
-                // without it, the later moves into ELABORATI throw.
+                // ELABORATI is created whether or not the root folder existed, since every result
+                // is moved into it.
                 if (!Directory.Exists(percorsoDaMonitorare))
                 {
                     Directory.CreateDirectory(percorsoDaMonitorare);
-                    // This is plain string concatenation, so the configured path is expected to
-                    // end with a backslash.
-                    Directory.CreateDirectory(percorsoDaMonitorare+ "ELABORATI\\");
                 }
+                // This is plain string concatenation, so the configured path is expected to
+                // end with a backslash.
+                Directory.CreateDirectory(percorsoDaMonitorare+ "ELABORATI\\");
                 
                 // Watch for changes in LastWrite times.
                 Path = percorsoDaMonitorare;
@@ -657,6 +657,7 @@ namespace SocketSincrono
         }
 
         // Define the event handlers.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private void OnChanged(object source, FileSystemEventArgs e)
         {
             try
