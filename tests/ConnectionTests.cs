@@ -59,7 +59,7 @@ namespace SocketSincrono.Tests
         }
 
         [Fact]
-        public void CloseSocket_RetriesTheCloseCommandUntilAccepted()
+        public async Task CloseSocket_RetriesTheCloseCommandUntilAccepted()
         {
             int closes = 0;
             using (var harness = new Harness(request => request == "#E#" && ++closes < 2 ? "#1#" : "#0#"))
@@ -67,7 +67,7 @@ namespace SocketSincrono.Tests
                 var program = harness.Start();
 
                 // CloseSocket ends waiting for a key; the wait is bounded.
-                Task.Run(() => program.CloseSocket()).Wait(TimeSpan.FromSeconds(10));
+                await Task.WhenAny(Task.Run(() => program.CloseSocket()), Task.Delay(TimeSpan.FromSeconds(10)));
 
                 Assert.Equal(new[] { "#I#", "#E#", "#E#" }, harness.Peer.Requests);
                 Assert.False(program.sender.Connected);
