@@ -1,11 +1,12 @@
 /* Stand-in for the one Windows Kernel32 call the program makes, SetConsoleCtrlHandler, so that it
  * runs under Mono off Windows. Ctrl+C (SIGINT) reaches the handler as CTRL_C_EVENT (0) and SIGTERM
  * as CTRL_CLOSE_EVENT (2). The signal handler only posts a semaphore: the managed handler is called
- * from an ordinary thread of this library. Built as libKernel32.so, which Mono loads for
+ * from ordinary threads of this library. Built as libKernel32.so, which Mono loads for
  * [DllImport("Kernel32")]. */
 #include <pthread.h>
 #include <semaphore.h>
 #include <signal.h>
+#include <stdint.h>
 
 typedef int (*HandlerRoutine)(int ctrlType);
 
@@ -19,12 +20,23 @@ static void on_signal(int sig)
     sem_post(&pending);
 }
 
+/* Runs the handler on a thread of its own that ends with it: Mono waits at exit for the threads
+ * that have called into managed code and are still alive. */
+static void *call_handler(void *type)
+{
+    if (handler)
+        handler((int)(intptr_t)type);
+    return 0;
+}
+
 static void *dispatch(void *unused)
 {
+    pthread_t thread;
+
     (void)unused;
     for (;;) {
-        if (sem_wait(&pending) == 0 && handler)
-            handler(event);
+        if (sem_wait(&pending) == 0 && pthread_create(&thread, 0, call_handler, (void *)(intptr_t)event) == 0)
+            pthread_detach(thread);
     }
     return 0;
 }
