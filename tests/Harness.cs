@@ -104,8 +104,17 @@ namespace SocketSincrono.Tests
             return Program;
         }
 
-        /// <summary>Writes a request file into the watched folder.</summary>
-        public void Drop(string name, string content) => File.WriteAllText(Folder + name, content);
+        /// <summary>
+        /// Writes a request file into the watched folder from another process, as the point-of-sale
+        /// does: Mono refuses the program's CreateText on a file the test itself still holds open.
+        /// </summary>
+        public void Drop(string name, string content)
+        {
+            string staged = System.IO.Path.GetTempFileName();
+            File.WriteAllText(staged, content);
+            Process.Start("cp", staged + " " + Folder + name).WaitForExit();
+            File.Delete(staged);
+        }
 
         public string Result(string name) => Folder + "ELABORATI/" + name;
 
