@@ -83,15 +83,15 @@ namespace SocketSincrono.Tests
         public readonly Peer Peer;
         public SocketSincrono Program;
 
-        public Harness(Func<string, string> answer, string driver = "", int retries = 3)
+        public Harness(Func<string, string> answer, string driver = "")
         {
             Peer = new Peer(answer);
             Settings.Default["IpCashlogy"] = "127.0.0.1";
             Settings.Default["PortNumber"] = Peer.Port;
             Settings.Default["PercorsoScontrini"] = Folder;
             Settings.Default["PercorsoDriver"] = driver;
-            Settings.Default["TentativiConnessione"] = retries;
-            Settings.Default["TentativiChiusuraConnessione"] = retries;
+            Settings.Default["TentativiConnessione"] = 3;
+            Settings.Default["TentativiChiusuraConnessione"] = 3;
         }
 
         public Harness(string reply) : this(request => reply) { }
