@@ -714,7 +714,7 @@ namespace SocketSincrono
                             switch (vectorMessage[0])
                             {
                                 // Only code "0" moves the withdrawal file to .OK. Codes 1 and 2
-                                // carry no value fields.
+                                // carry no value fields, so a cancel ("2;") goes to .KO below.
                                 case "0":
                                     //Prelievo Ok
                                     destFile = e.FullPath.Replace(".txt", ".OK").Replace(".TXT",".OK");
@@ -722,7 +722,7 @@ namespace SocketSincrono
                                     Console.WriteLine("Ok, prelievo effettuato");
                                     stream.WriteLine("");
                                     break;
-                                case "2":
+                                case "2" when vectorMessage.Length > 2:
                                     //Prelievo non completo
                                     Console.WriteLine("ATTENZIONE : prelievo NON completo");
                                     destFile = e.FullPath.Replace(".txt", ".OK").Replace(".TXT", ".KO");
@@ -758,6 +758,8 @@ namespace SocketSincrono
 
 
                         Console.WriteLine("Spostamento file " + e.Name + " in " + destFilefinale);
+                        // The name is fixed, so the result of an earlier withdrawal is replaced.
+                        System.IO.File.Delete(destFilefinale);
                         System.IO.File.Move(destFile, destFilefinale);
 
                         Console.WriteLine(destFilefinale);
@@ -856,7 +858,9 @@ namespace SocketSincrono
 
 
                         Console.WriteLine("Spostamento file " + e.Name + " in " + destFilefinaleP);
-                        // Every payment request ends up in ELABORATI as either .OK or .KO.
+                        // Every payment request ends up in ELABORATI as either .OK or .KO, replacing
+                        // the result of an earlier request with the same name.
+                        System.IO.File.Delete(destFilefinaleP);
                         System.IO.File.Move(destFile, destFilefinaleP);
 
                         Console.WriteLine(destFilefinaleP);

@@ -16,6 +16,10 @@ namespace SocketSincrono.Tests
                 harness.AwaitResult("scontrino.OK");
                 Assert.Equal(new[] { "#I#", "#C#1#1#1000#0#100#100#0#0#1#1#1#" }, harness.Peer.Requests);
                 Assert.False(File.Exists(harness.Folder + "scontrino.txt"));
+
+                // A second request with the same name replaces the first result in ELABORATI.
+                harness.Drop("scontrino.txt", "500\r\n");
+                Harness.WaitFor(() => harness.Peer.Requests.Length == 3 && !File.Exists(harness.Folder + "scontrino.txt") && !File.Exists(harness.Folder + "scontrino.OK"));
             }
         }
 
@@ -29,6 +33,10 @@ namespace SocketSincrono.Tests
 
                 harness.AwaitResult("prelievo.OK");
                 Assert.Equal(new[] { "#I#", "#P#300#0#0#0" }, harness.Peer.Requests);
+
+                // The name is fixed, so the next withdrawal replaces the first result.
+                harness.Drop("prelievo.txt", "200\r\n");
+                Harness.WaitFor(() => harness.Peer.Requests.Length == 3 && !File.Exists(harness.Folder + "prelievo.txt") && !File.Exists(harness.Folder + "prelievo.OK"));
             }
         }
 
@@ -81,6 +89,7 @@ namespace SocketSincrono.Tests
 
         [Theory]
         [InlineData("#WR:LEVEL#", "prelievo.OK")]
+        [InlineData("#WR:CANCEL#", "prelievo.KO")]
         [InlineData("#ER:GENERIC#0#", "prelievo.KO")]
         [InlineData("#ER:GENERIC#300#100#", "prelievo.KO")]
         [InlineData("#BOH#", "prelievo.KO")]
