@@ -54,6 +54,8 @@ namespace SocketSincrono
         /// which then runs CloseSocket.
         /// </summary>
         private static bool isclosing = false;
+        // Kept in a static field so that the delegate handed to native code is never collected.
+        private static readonly HandlerRoutine consoleHandler = new HandlerRoutine(ConsoleCtrlCheck);
         [DllImport("Kernel32")]
         public static extern bool SetConsoleCtrlHandler(HandlerRoutine Handler, bool Add);
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
@@ -882,7 +884,7 @@ namespace SocketSincrono
         public static int Main(string[] args)
         {
             // Some boilerplate to react to close window event
-            SetConsoleCtrlHandler(new HandlerRoutine(ConsoleCtrlCheck), true);
+            SetConsoleCtrlHandler(consoleHandler, true);
            
 
             SocketSincrono socket = new SocketSincrono();
