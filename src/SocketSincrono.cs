@@ -144,8 +144,9 @@ namespace SocketSincrono
                 Changed += new FileSystemEventHandler(OnChanged);
                 Created += new FileSystemEventHandler(OnChanged);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Console.WriteLine(e.Message);
             }
         }
 
