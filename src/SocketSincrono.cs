@@ -217,7 +217,7 @@ namespace SocketSincrono
                         {
                             case "0":
                                 // Setting count to int.MaxValue ends the retry loop after success.
-                                count = 0x7FFFFFFF;
+                                count = int.MaxValue;
                                 status = true;
                                 Console.WriteLine("Collegamento a Cashlogy effettuato");
                                 // File events start only after the handshake, so no request
@@ -298,7 +298,7 @@ namespace SocketSincrono
                         case "0":
                             // Setting count to int.MaxValue stops the loop once the socket is
                             // closed, so nothing else is sent on it.
-                            count = 0x7FFFFFFF;
+                            count = int.MaxValue;
                             sender.Shutdown(SocketShutdown.Both);
 
                             sender.Close();
