@@ -200,7 +200,7 @@ namespace SocketSincrono
                         // Encode the data string into a byte array.
                         byte[] msg = Encoding.ASCII.GetBytes("#I#");
 
-                        int bytesSent = sender.Send(msg);
+                        sender.Send(msg);
 
                         int msgReceived = sender.Receive(bytes);
 
@@ -285,7 +285,7 @@ namespace SocketSincrono
                                     sender.RemoteEndPoint.ToString());
                     byte[] msg = Encoding.ASCII.GetBytes("#E#");
 
-                    int bytesSent = sender.Send(msg);
+                    sender.Send(msg);
 
                     int msgReceived = sender.Receive(bytes);
 
@@ -363,13 +363,11 @@ namespace SocketSincrono
                 Console.WriteLine("Stringa di connessione inviata : #G#" + line);
                 byte[] msg = Encoding.ASCII.GetBytes("#G#" + line);
 
-                int bytesSent = sender.Send(msg);
+                sender.Send(msg);
 
                 int msgReceived = sender.Receive(bytes);
 
                 string dataReceived = Encoding.ASCII.GetString(bytes, 0, msgReceived);
-
-                string[] vectorMessage = dataReceived.Split(new string[] { "#" }, 100, StringSplitOptions.RemoveEmptyEntries);
 
                 Console.WriteLine("Risposta del server = {0}", dataReceived);
             }
@@ -409,14 +407,11 @@ namespace SocketSincrono
 
                 byte[] msg = Encoding.ASCII.GetBytes("#!#");
 
-                int bytesSent = sender.Send(msg);
+                sender.Send(msg);
 
                 int msgReceived = sender.Receive(bytes);
 
                 string dataReceived = Encoding.ASCII.GetString(bytes, 0, msgReceived);
-
-                string[] vectorMessage = dataReceived.Split(new string[] { "#" }, 100, StringSplitOptions.RemoveEmptyEntries);
-
 
                 Console.WriteLine("Risposta del server = {0}", dataReceived);
             }
@@ -463,7 +458,7 @@ namespace SocketSincrono
                 // follows the system settings.
                 byte[] msg = Encoding.ASCII.GetBytes("#P#" + importo.ToString() + "#0#0#0");
 
-                int bytesSent = sender.Send(msg);
+                sender.Send(msg);
 
                 int msgReceived = sender.Receive(bytes);
 
@@ -572,7 +567,7 @@ namespace SocketSincrono
                 // every payment.
                 byte[] msg = Encoding.ASCII.GetBytes("#C#1#1#" + importo.ToString() + "#0#100#100#0#0#1#1#1#");
 
-                int bytesSent = sender.Send(msg);
+                sender.Send(msg);
 
                 int msgReceived = sender.Receive(bytes);
 
