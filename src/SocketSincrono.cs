@@ -18,7 +18,7 @@ namespace SocketSincrono
     {
         public IPHostEntry ipHostInfo;
         public IPAddress ipAddr;
-        public IPEndPoint remotePort;
+        public IPEndPoint remoteEndPoint;
         public Socket sender;
 
         private readonly int portNumber = Properties.Settings.Default.PortNumber;
@@ -162,12 +162,12 @@ namespace SocketSincrono
 
                 ipAddr = IPAddress.Parse(ipCashlogy);
 
-                remotePort = new IPEndPoint(ipAddr, portNumber);
+                remoteEndPoint = new IPEndPoint(ipAddr, portNumber);
 
                 try {
                     // This is a reachability probe: a short TCP connection that is closed at once.
                     // Refusal returns false before the real socket is made.
-                    using (TcpClient tcpClient = new TcpClient(ipAddr.ToString(), remotePort.Port))
+                    using (TcpClient tcpClient = new TcpClient(ipAddr.ToString(), remoteEndPoint.Port))
                     {
                     }
                 }
@@ -175,7 +175,7 @@ namespace SocketSincrono
                 {
  
 
-                    msgString = "Indirizzo IP "+ipAddr.ToString()+":"+remotePort.ToString()+" non disponibile." ;
+                    msgString = "Indirizzo IP "+ipAddr.ToString()+":"+remoteEndPoint.ToString()+" non disponibile." ;
                     MessageBox(IntPtr.Zero, msgString, "Attention", 0);
 
                     Console.WriteLine("Indirizzo IP non disponibile");
@@ -188,7 +188,7 @@ namespace SocketSincrono
                 try
                 {
                     // A Socket must be associated with an endpoint using the Connect method
-                    sender.Connect(remotePort);
+                    sender.Connect(remoteEndPoint);
 
 
                     Console.WriteLine("Socket connesso a {0}",
