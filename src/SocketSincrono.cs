@@ -660,7 +660,7 @@ namespace SocketSincrono
         {
             try
             {
-                string labelUser = "";
+                string requestLine = "";
                 string destFile = "";
                 string destName = "";
 
@@ -669,12 +669,12 @@ namespace SocketSincrono
                 StreamReader sr = File.OpenText(e.FullPath);
 
                 //read the amount from the file
-                labelUser = sr.ReadLine();
+                requestLine = sr.ReadLine();
 
                 sr.Close();
                 sr.Dispose();
 
-                Console.WriteLine(labelUser);
+                Console.WriteLine(requestLine);
 
                 Console.WriteLine(String.Format("File: {0} {1}", e.FullPath, e.ChangeType));
 
@@ -686,25 +686,25 @@ namespace SocketSincrono
                 {
                     case "backoffice.txt":
                         //open backoffice
-                        labelUser = "1#1#1#1#1#1#1#1#1#1#1#1#1#1#";
-                        OpenBackoffice(labelUser);
+                        requestLine = "1#1#1#1#1#1#1#1#1#1#1#1#1#1#";
+                        OpenBackoffice(requestLine);
                         File.Delete(e.FullPath);
 
                         break;
 
                     case "prelievo.txt":
                         //do withdrawal and move resulting file
-                        if (labelUser == null) { break; }
+                        if (requestLine == null) { break; }
 
                         // CreateText truncates the request file, so the amount must already be in
-                        // labelUser. The file then becomes the result file and is written with any
+                        // requestLine. The file then becomes the result file and is written with any
                         // warning text.
                         using (System.IO.StreamWriter stream = System.IO.File.CreateText(e.FullPath))
                         {
                             // Double.Parse uses the current culture. Text that is not a number
                             // throws, and the outer catch logs the error while the request file
                             // stays in the folder, rewritten empty by CreateText.
-                            string returnValue = Prelievo(Double.Parse(labelUser));
+                            string returnValue = Prelievo(Double.Parse(requestLine));
                             Console.WriteLine(returnValue);
 
                             string[] vectorMessage = returnValue.Split(new string[] { ";" }, 100, StringSplitOptions.RemoveEmptyEntries);
@@ -728,7 +728,7 @@ namespace SocketSincrono
                                     // The shortfall in euros is (first value - requested amount -
                                     // second value) / 100. For example, 1500, a request of 1000
                                     // and 200 give (1500 - 1000 - 200) / 100 = 3.
-                                    double wmt = (Convert.ToDouble(vectorMessage[1]) - Convert.ToDouble(labelUser) - Convert.ToDouble(vectorMessage[2])) / 100;
+                                    double wmt = (Convert.ToDouble(vectorMessage[1]) - Convert.ToDouble(requestLine) - Convert.ToDouble(vectorMessage[2])) / 100;
                                     stream.WriteLine("Attenzione, mancano da erogare " + (wmt).ToString() + " Euro");
                                     break;
                                 default:
@@ -770,11 +770,11 @@ namespace SocketSincrono
 
                         // An empty payment file sends nothing to the machine and goes straight to
                         // .KO.
-                        if (labelUser != null)
+                        if (requestLine != null)
                         {
                             using (System.IO.StreamWriter stream = System.IO.File.CreateText(e.FullPath))
                             {
-                                string returnValue = Pagamento(Double.Parse(labelUser));
+                                string returnValue = Pagamento(Double.Parse(requestLine));
                                 Console.WriteLine(returnValue);
 
                                 string[] vectorMessage = returnValue.Split(new string[] { ";" }, 100, StringSplitOptions.RemoveEmptyEntries);
@@ -806,14 +806,14 @@ namespace SocketSincrono
                                         break;
                                     case "4":
                                         //Pagamento con mancato resto
-                                        double prnt = (Convert.ToDouble(vectorMessage[1]) - Convert.ToDouble(labelUser) - Convert.ToDouble(vectorMessage[2])) / 100;
+                                        double prnt = (Convert.ToDouble(vectorMessage[1]) - Convert.ToDouble(requestLine) - Convert.ToDouble(vectorMessage[2])) / 100;
                                         stream.WriteLine("Attenzione, mancano da erogare " + (prnt).ToString() + " Euro");
                                         destFile = e.FullPath.Replace(".txt", ".OK").Replace(".TXT", ".OK");
                                         destName = e.Name.Replace(".txt", ".OK").Replace(".TXT", ".OK");
                                         break;
                                     case "5":
                                         //Pagamento con resto parziale
-                                        double pmt = (Convert.ToDouble(vectorMessage[1]) - Convert.ToDouble(labelUser) - Convert.ToDouble(vectorMessage[2])) / 100;
+                                        double pmt = (Convert.ToDouble(vectorMessage[1]) - Convert.ToDouble(requestLine) - Convert.ToDouble(vectorMessage[2])) / 100;
                                         stream.WriteLine("Attenzione, mancano da erogare " + (pmt).ToString() + " Euro");
                                         destFile = e.FullPath.Replace(".txt", ".OK").Replace(".TXT", ".OK");
                                         destName = e.Name.Replace(".txt", ".OK").Replace(".TXT", ".OK");
