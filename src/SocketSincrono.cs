@@ -728,8 +728,8 @@ namespace SocketSincrono
                                     // The shortfall in euros is (first value - requested amount -
                                     // second value) / 100. For example, 1500, a request of 1000
                                     // and 200 give (1500 - 1000 - 200) / 100 = 3.
-                                    double wmt = (Convert.ToDouble(vectorMessage[1]) - Convert.ToDouble(requestLine) - Convert.ToDouble(vectorMessage[2])) / 100;
-                                    stream.WriteLine("Attenzione, mancano da erogare " + (wmt).ToString() + " Euro");
+                                    double shortfall = (Convert.ToDouble(vectorMessage[1]) - Convert.ToDouble(requestLine) - Convert.ToDouble(vectorMessage[2])) / 100;
+                                    stream.WriteLine("Attenzione, mancano da erogare " + shortfall.ToString() + " Euro");
                                     break;
                                 default:
                                     //Prelievo non effettuato
@@ -806,15 +806,15 @@ namespace SocketSincrono
                                         break;
                                     case "4":
                                         //Pagamento con mancato resto
-                                        double prnt = (Convert.ToDouble(vectorMessage[1]) - Convert.ToDouble(requestLine) - Convert.ToDouble(vectorMessage[2])) / 100;
-                                        stream.WriteLine("Attenzione, mancano da erogare " + (prnt).ToString() + " Euro");
+                                        double noChangeShortfall = (Convert.ToDouble(vectorMessage[1]) - Convert.ToDouble(requestLine) - Convert.ToDouble(vectorMessage[2])) / 100;
+                                        stream.WriteLine("Attenzione, mancano da erogare " + noChangeShortfall.ToString() + " Euro");
                                         destFile = e.FullPath.Replace(".txt", ".OK").Replace(".TXT", ".OK");
                                         destName = e.Name.Replace(".txt", ".OK").Replace(".TXT", ".OK");
                                         break;
                                     case "5":
                                         //Pagamento con resto parziale
-                                        double pmt = (Convert.ToDouble(vectorMessage[1]) - Convert.ToDouble(requestLine) - Convert.ToDouble(vectorMessage[2])) / 100;
-                                        stream.WriteLine("Attenzione, mancano da erogare " + (pmt).ToString() + " Euro");
+                                        double partialChangeShortfall = (Convert.ToDouble(vectorMessage[1]) - Convert.ToDouble(requestLine) - Convert.ToDouble(vectorMessage[2])) / 100;
+                                        stream.WriteLine("Attenzione, mancano da erogare " + partialChangeShortfall.ToString() + " Euro");
                                         destFile = e.FullPath.Replace(".txt", ".OK").Replace(".TXT", ".OK");
                                         destName = e.Name.Replace(".txt", ".OK").Replace(".TXT", ".OK");
                                         break;
